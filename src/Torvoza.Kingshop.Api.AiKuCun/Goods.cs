@@ -144,7 +144,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
                 {
                     response = apiClient.GetGoodsList(pageIndex, pageCount, updateTimeStart, periodEnd);
 
-                    var oResponse = UstomConvert.JsonToAnonymousType(response, new { code = "", success = false, message = "", data = new { total = 0, skuList = new[] { new { skuId = "", title = "", properties = new[] { new { tag = "", value = "", alias = "" } }, cateName = "", cateLeafId = "", cateId = "", barCode = "", canAutoOnSale = true, crossedPrice = 0, enable = "", itemCode = "", prodName = "" } } } });
+                    var oResponse = UstomConvert.JsonToAnonymousType(response, new { code = "", success = false, message = "", data = new { total = 0, skuList = new[] { new { skuId = "", title = "", properties = new[] { new { tag = "", value = "", alias = "" } }, cateName = "", cateLeafId = "", cateId = "", barCode = "", canAutoOnSale = true, crossedPrice = 0, enable = "", itemCode = "", prodName = "", stock = 0, skuProperties = new[] { new { propertyCode = "", propertyValue = "", propertyValueAlias = "" } } } } } });
 
                     if (!oResponse.success)
                     {
@@ -197,7 +197,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
                     .Select(t => t["BarCode"].ConvertToString()).ToList();
                 response = apiClient.GetGoodsById(3, list);
 
-                var oResponse = UstomConvert.JsonToAnonymousType(response, new { code = "", success = false, message = "", data = new[] { new { skuId = "", title = "", properties = new[] { new { tag = "", value = "", alias = "" } }, cateName = "", cateLeafId = "", cateId = "", barCode = "", canAutoOnSale = true, crossedPrice = 0, enable = "", itemCode = "", prodName = "" } } });
+                var oResponse = UstomConvert.JsonToAnonymousType(response, new { code = "", success = false, message = "", data = new[] { new { skuId = "", title = "", properties = new[] { new { tag = "", value = "", alias = "" } }, cateName = "", cateLeafId = "", cateId = "", barCode = "", canAutoOnSale = true, crossedPrice = 0, enable = "", itemCode = "", prodName = "", stock = 0, skuProperties = new[] { new { propertyCode = "", propertyValue = "", propertyValueAlias = "" } } } } });
 
                 if (!oResponse.success)
                 {
@@ -395,7 +395,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
                 {
                     response = apiClient.GetGoodsList(pageIndex, pageCount, updateTimeStart, periodEnd);
 
-                    var oResponse = UstomConvert.JsonToAnonymousType(response, new { code = "", success = false, message = "", data = new { total = 0, skuList = new[] { new { skuId = "", title = "", properties = new[] { new { tag = "", value = "", alias = "" } }, cateName = "", cateLeafId = "", cateId = "", barCode = "", canAutoOnSale = true, crossedPrice = 0, enable = "", itemCode = "", prodName = "" } } } });
+                    var oResponse = UstomConvert.JsonToAnonymousType(response, new { code = "", success = false, message = "", data = new { total = 0, skuList = new[] { new { skuId = "", title = "", properties = new[] { new { tag = "", value = "", alias = "" } }, cateName = "", cateLeafId = "", cateId = "", barCode = "", canAutoOnSale = true, crossedPrice = 0, enable = "", itemCode = "", prodName = "", stock = 0, skuProperties = new[] { new { propertyCode = "", propertyValue = "", propertyValueAlias = "" } } } } } });
 
                     if (!oResponse.success)
                     {
@@ -413,7 +413,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
                         {
                             foreach (var skuInfo in oResponse.data.skuList)
                             {
-                                MapInfoToOnlineGoodsTable(skuInfo, ref dtOnlineGoods);
+                                MapInfoToOnlineGoodsTableRelate(skuInfo, ref dtOnlineGoods);
                             }
                         }
 

@@ -857,8 +857,8 @@ namespace Torvoza.Kingshop.Api.AiKuCun
                         senderStreet = town,
                         senderAddress = address,
                         senderName = info.SendName,
-                        senderPhone = info.SendMobile,
-                        senderMobile = info.SendPhone,
+                        senderPhone = info.SendPhone,
+                        senderMobile = info.SendMobile,
                     },
                     paramList = new[] {
                                         new {
