@@ -51,7 +51,7 @@ namespace Torvoza.Kingshop.Dal
         /// </summary>
         public DataTable CancelByOrderID(string retailOrderId)
         {
-            DataTable dt = DbHelper.Query("SELECT e.ID, l.CpCode, e.CpCode AS ExpressEBillCpCode, o.EOrderID, e.ExpressNo, o.KSCustomer_ID AS KSCustomer_Id, e.KSCustomer_ID AS ApplyKSCustomer_ID " +
+            DataTable dt = DbHelper.Query("SELECT l.CpCode, e.CpCode AS ExpressEBillCpCode, o.EOrderID, e.ExpressNo, o.KSCustomer_ID AS KSCustomer_Id, e.KSCustomer_ID AS ApplyKSCustomer_ID " +
                 "FROM KS2_ExpressEBill e JOIN KS2_RetailOrder o ON o.RetailOrderID = e.RetailOrderID LEFT JOIN KS2_Logistics l ON l.LogisticsID = o.LogisticsID " +
                 "WHERE e.RetailOrderID = @p0 AND e.IsCancel = 0 ORDER BY e.ID DESC", retailOrderId);
             DbHelper.Execute("UPDATE KS2_ExpressEBill SET IsCancel = 1 WHERE RetailOrderID = @p0", retailOrderId);
