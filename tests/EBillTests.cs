@@ -67,6 +67,23 @@ namespace Torvoza.Kingshop.Api.AiKuCun.Tests
         }
 
         [Fact]
+        public void GetWayCode_OrdersOfTwoShops_EachIssuedUnderItsOwnApp()
+        {
+            using (var env = new TestEnv(store => store["apps"]["ak-two"]["netSites"] = JArray.Parse("[{\"logisticsCode\":\"ZTO\",\"netSiteList\":[{\"netSiteCode\":\"ZTO-SH01\",\"senderAddress\":\"桂平路5号\"}]}]")))
+            {
+                var ids = Orders(env);
+                env.Exec("INSERT INTO KS2_CustomerSetting VALUES ('S2', 'KS2_ISOpenAiKuCunExpressEBill', '1'); INSERT INTO KS2_RetailOrder (KSCustomer_ID, PlatformID, EOrderID, ReceiverName, LogisticsID) VALUES ('S2', 30, 'S2-0001', '韩梅梅', 'ZTO')");
+                string other = env.Sql("SELECT RetailOrderID FROM KS2_RetailOrder WHERE EOrderID = 'S2-0001'").Rows[0][0].ConvertToString();
+
+                DataTable result = WayCode("S1", "", ids["1001001"], ids["AD2001"], other);
+
+                Assert.All(result.AsEnumerable(), r => Assert.Equal(0, r["Code"]));
+                Assert.Equal(new[] { "S2-0001:桂平路5号" }, env.AppOf("ak-two")["waybills"].Select(w => w["tradeNo"] + ":" + w["senderInfo"]["senderAddress"]));
+                Assert.Equal(new[] { "1001001", "AD2001" }, env.App["waybills"].Select(w => (string)w["tradeNo"]).OrderBy(t => t));
+            }
+        }
+
+        [Fact]
         public void GetWayCode_HarmlessMistakes_GiveTheCodesAnswers()
         {
             using (var env = new TestEnv())

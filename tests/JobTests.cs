@@ -46,6 +46,11 @@ namespace Torvoza.Kingshop.Api.AiKuCun.Tests
                 stock.UpLoadStock(TestEnv.Table("Barcode", "B1002"));
                 Assert.Equal(5, env.Sql("SELECT * FROM KS2_StockLog").Rows.Count);
                 Assert.DoesNotContain(Commons.CommonGlobal.StockProgressDic.Keys, k => k != "");
+
+                env.Exec("INSERT INTO KS2_OnlineGoods (KSCustomer_ID, WebBarcodeNum, BarCode) VALUES ('S2', '1002', 'B1002')");
+                stock.KSCustomer_ID = "S2";
+                stock.UpLoadStock(null);
+                Assert.Equal("同步库存失败，原因：SKU不存在", env.Sql("SELECT FailMessage FROM KS2_StockLog WHERE KSCustomer_ID = 'S2'").Rows[0][0]);
             }
         }
 
@@ -90,6 +95,10 @@ namespace Torvoza.Kingshop.Api.AiKuCun.Tests
                 Assert.Equal(new[] { "1001|B1001|K100|纯棉T恤 白色 M|onsale|6|99|颜色:白色:白;尺码:M:M", "1002|B1002|K100|纯棉T恤 白色 L|onsale|3|99|颜色:白色:白;尺码:L:L", "1003|B1003|K200|帆布包|instock|0|59|" },
                     env.Sql("SELECT WebBarcodeNum || '|' || BarCode || '|' || WebGoods_No || '|' || WebGoods_Name || '|' || GoodsStatus || '|' || WebQuantity || '|' || CAST(Price AS INTEGER) || '|' || Properties AS Line FROM KS2_OnlineGoods ORDER BY WebBarcodeNum")
                         .AsEnumerable().Select(r => r["Line"]));
+
+                goods.KSCustomer_ID = "S2";
+                Assert.Equal(0, goods.DownLoadGoods(null, null).Code);
+                Assert.Empty(env.Sql("SELECT * FROM KS2_OnlineGoods WHERE KSCustomer_ID = 'S2'").Rows);
             }
         }
 
@@ -147,8 +156,11 @@ namespace Torvoza.Kingshop.Api.AiKuCun.Tests
                 Assert.Equal(new[] { "1001001-1:2", "1001002-1:1", "1001002-2:1", "G2001-1:2", "G2001-2:1" },
                     env.Sql("SELECT EOrderGoodsID || ':' || Quantity AS Line FROM KS2_RetailOrderGoods ORDER BY EOrderGoodsID").AsEnumerable().Select(r => r["Line"]));
 
-                DownloadOrders();
-                Assert.Equal(3, env.Sql("SELECT * FROM KS2_RetailOrder").Rows.Count);
+                BaseOrder order = new Order { KSCustomer_ID = "S1" };
+                order.Download(new DateTime(2026, 12, 1), new DateTime(2026, 12, 3));
+                order.KSCustomer_ID = "S2";
+                order.Download(new DateTime(2026, 12, 1), new DateTime(2026, 12, 3));
+                Assert.Equal(new[] { "S1:3" }, env.Sql("SELECT KSCustomer_ID || ':' || COUNT(*) AS Line FROM KS2_RetailOrder GROUP BY KSCustomer_ID").AsEnumerable().Select(r => r["Line"]));
             }
         }
 
@@ -199,6 +211,9 @@ namespace Torvoza.Kingshop.Api.AiKuCun.Tests
                 Assert.Equal(5, (int)orders["1001002"]["status"]);
                 Assert.Equal(new object[] { 5L, 5L, 5L }, env.Sql("SELECT OperatorStatus FROM KS2_RetailOrder").AsEnumerable().Select(r => r[0]));
                 Assert.Equal(new[] { "AD2001:1", "1001001:1", "1001002:1" }, env.Sql("SELECT EOrderID || ':' || IsSuccess AS Line FROM KS2_OrderStatusUploadLog ORDER BY ID").AsEnumerable().Select(r => r["Line"]));
+
+                delivery.KSCustomer_ID = "S2";
+                Assert.Contains("订单不存在: 1001001", Assert.Throws<Exception>(() => delivery.DeliverySend(new DeliveryInfo { RetailOrderID = ids["1001001"], EOrderID = "1001001", LogisticsID = "ZTO", ExpressNo = "ZT4" }, false)).Message);
             }
         }
 
@@ -240,8 +255,8 @@ namespace Torvoza.Kingshop.Api.AiKuCun.Tests
                 Assert.Equal("AD1002", (string)Assert.Single(page["list"])["adorderid"]);
                 Assert.Empty(JObject.Parse(client.GetOrderList("NOPE", 1, 10))["data"]["list"]);
 
-                Assert.True((bool)JObject.Parse(client.Delivery("[{\"adorderid\":\"AD1001\",\"logisticsno\":\"ZT9\"}]"))["success"]);
-                Assert.Equal("ZT9", (string)env.App["activities"][0]["orders"][0]["invoice"]["logisticsno"]);
+                Assert.True((bool)JObject.Parse(client.Delivery("[{\"adorderid\":\"AD1001\",\"logisticscompany\":\"中通快递\",\"logisticsno\":\"ZT9\"}]"))["success"]);
+                Assert.Equal("中通快递/ZT9", env.App["activities"][0]["orders"][0]["invoice"]["logisticscompany"] + "/" + env.App["activities"][0]["orders"][0]["invoice"]["logisticsno"]);
                 Assert.False((bool)JObject.Parse(client.Delivery("[{\"adorderid\":\"AD404\"}]"))["success"]);
             }
         }

@@ -73,7 +73,7 @@ namespace Torvoza.Kingshop.Api.Interface
     /// </summary>
     public abstract class BaseOrder
     {
-        public string KSCustomer_ID { get; set; }
+        public virtual string KSCustomer_ID { get; set; }
 
         public abstract int PlatformID { get; set; }
 

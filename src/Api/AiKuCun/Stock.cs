@@ -17,9 +17,10 @@ namespace Torvoza.Kingshop.Api.AiKuCun
 	public class Stock:IStock
 	{
 		/// <summary>
-		/// 客户ID
+		/// 客户ID（更换店铺时重新获取接口信息）
 		/// </summary>
-		public string KSCustomer_ID { get; set; }
+		public string KSCustomer_ID { get { return _KSCustomer_ID; } set { _KSCustomer_ID = value; _apiInfo = null; _apiClient = null; } }
+		private string _KSCustomer_ID;
 
 		private readonly NewDal.KS2_StockLog _dalKS2_StockLog = new NewDal.KS2_StockLog();
 

@@ -87,7 +87,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
                     using (var client = new WebClient())
                     {
                         client.Headers.Add("Content-Type", "application/json");
-                        byte[] byteData = Encoding.ASCII.GetBytes(body);
+                        byte[] byteData = encoding.GetBytes(body);
                         byte[] resByte = client.UploadData(url + "?" + builder.ToString(), "POST", byteData);
                         return encoding.GetString(resByte);                        
                     }                        

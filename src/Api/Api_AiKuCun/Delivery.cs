@@ -15,7 +15,11 @@ namespace Torvoza.Kingshop.Api.AiKuCun
 {
     public class Delivery : IDelivery
     {
-        public string KSCustomer_ID { get; set; }
+        /// <summary>
+        /// 客户ID（更换店铺时重新获取接口信息）
+        /// </summary>
+        public string KSCustomer_ID { get { return _KSCustomer_ID; } set { _KSCustomer_ID = value; _apiInfo = null; _apiClient = null; } }
+        private string _KSCustomer_ID;
 
         private ApiInfo _apiInfo;
         private ApiClient2 _apiClient;

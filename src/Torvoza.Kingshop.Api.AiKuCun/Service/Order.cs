@@ -28,6 +28,10 @@ namespace Torvoza.Kingshop.Api.AiKuCun
             }
         }
         private ApiClient2 _apiClient = null;
+        /// <summary>
+        /// 客户ID（更换店铺时重新获取接口信息）
+        /// </summary>
+        public override string KSCustomer_ID { get { return base.KSCustomer_ID; } set { base.KSCustomer_ID = value; _apiInfo = null; _apiClient = null; } }
         private ApiClient2 apiClient
         {
             get { if (_apiClient == null) _apiClient = new ApiClient2(apiInfo); return _apiClient; }

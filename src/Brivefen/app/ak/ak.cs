@@ -30,33 +30,27 @@ namespace Torvoza.Kingshop.Api.AiKuCun
 
         #region 构造封装
 
-        private ApiInfo _apiInfo;
-        private ApiClient2 _apiClient;
+        /// <summary>
+        /// 各店铺的API客户端（按店铺缓存，多线程共用）
+        /// </summary>
+        private readonly System.Collections.Concurrent.ConcurrentDictionary<string, ApiClient2> _apiClients = new System.Collections.Concurrent.ConcurrentDictionary<string, ApiClient2>();
 
         public string KSCustomer_ID { get; set; }
-
-        private ApiInfo apiInfo
-        {
-            get
-            {
-                if (this._apiInfo == null)
-                {
-                    this._apiInfo = new Api.Common.Common().GetApiInfo(KSCustomer_ID);
-                }
-                return this._apiInfo;
-            }
-        }
 
         private ApiClient2 apiClient
         {
             get
             {
-                if (this._apiClient == null)
-                {
-                    this._apiClient = new ApiClient2(this.apiInfo);
-                }
-                return this._apiClient;
+                return GetApiClient(KSCustomer_ID);
             }
+        }
+
+        /// <summary>
+        /// 按店铺获取API客户端
+        /// </summary>
+        private ApiClient2 GetApiClient(string ksCustomer_ID)
+        {
+            return this._apiClients.GetOrAdd(ksCustomer_ID, id => new ApiClient2(new Api.Common.Common().GetApiInfo(id)));
         }
         #endregion
 
@@ -576,7 +570,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
             KSCustomer_ID = ksCustomer_ID;
             #endregion
 
-            return apiClient.GetWaybillByAiKuCun(json);
+            return GetApiClient(ksCustomer_ID).GetWaybillByAiKuCun(json);
         }
 
 
@@ -600,7 +594,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
                 {
                     string expressNo = data.logisticsNo;
                     KS2_ExpressEBill.AppendExpressEBill(dtReturnEBill, RetailOrderID, expressNo, 0, "");
-                    var resultInfo = apiClient.GetPrintInfoByAiKuCun(data.logisticsCode, expressNo);
+                    var resultInfo = GetApiClient(kscustomerId).GetPrintInfoByAiKuCun(data.logisticsCode, expressNo);
                     if (resultInfo != null && resultInfo.data != null)
                         if (resultInfo.success)
                         {
@@ -1001,7 +995,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
             Torvoza.Kingshop.Dal.KS2_ExpressEBill ks2_EBill = new Torvoza.Kingshop.Dal.KS2_ExpressEBill();
             DataSet dsData = ks2_EBill.GetWaybillBranchAndAddress();
             KSCustomer_ID = sKsCustomer_ID;
-            GetEbillSubscribesResponse result = apiClient.GetEbillSubscribes(cpCode, true, brandCode);
+            GetEbillSubscribesResponse result = GetApiClient(sKsCustomer_ID).GetEbillSubscribes(cpCode, true, brandCode);
             if (result != null && result.data != null)
             {
                 if (result.success)
