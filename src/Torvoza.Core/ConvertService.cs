@@ -20,12 +20,14 @@ namespace Torvoza.Core
 
         public static int ConvertToInt(this object value)
         {
-            return (int)ConvertToDecimal(value);
+            decimal result = ConvertToDecimal(value);
+            return result >= int.MinValue && result <= int.MaxValue ? (int)result : 0;
         }
 
         public static long ConvertToInt64(this object value)
         {
-            return (long)ConvertToDecimal(value);
+            decimal result = ConvertToDecimal(value);
+            return result >= long.MinValue && result <= long.MaxValue ? (long)result : 0;
         }
 
         public static decimal ConvertToDecimal(this object value)

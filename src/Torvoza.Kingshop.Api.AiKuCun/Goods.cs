@@ -162,7 +162,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
                     }
                     else
                     {
-                        int countTotal = oResponse.data.total;
+                        int countTotal = oResponse.data?.total ?? 0;
                         if (oResponse.data != null && oResponse.data.skuList != null)
                         {
                             foreach (var skuInfo in oResponse.data.skuList)
@@ -206,7 +206,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
                 if (!oResponse.success)
                 {
                     errorCount--;
-                    Log.Instance.SaveLog("线上商品下载失败", string.Format("错误原因：{0}\r\n页数：{1}\r\n返回：{2}", oResponse.message, pageCount, response));
+                    Log.Instance.SaveLog("线上商品下载失败", string.Format("错误原因：{0}\r\n页数：{1}\r\n返回：{2}", oResponse.message, pageIndex, response));
                     if (errorCount <= 0)
                     {
                         break;
@@ -412,7 +412,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
                     }
                     else
                     {
-                        int countTotal = oResponse.data.total;
+                        int countTotal = oResponse.data?.total ?? 0;
                         if (oResponse.data != null && oResponse.data.skuList != null)
                         {
                             foreach (var skuInfo in oResponse.data.skuList)

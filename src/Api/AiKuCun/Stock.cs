@@ -115,7 +115,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
                     {
                         List<DataRow> uploadRowsTemp = rows.Skip(UploadNum * uploadCountOfBatch).Take(uploadCountOfBatch).ToList();
                         UploadStock(ref dtUploadSucceed, uploadRowsTemp, IsAutoUpdate);
-                        progress = progress + progressAddTemp * uploadCountOfBatch;
+                        progress = progress + progressAddTemp * uploadRowsTemp.Count;
                         CommonGlobal.AddOrUpdateStockProgressDic(progressKey, (int)Math.Floor(progress));
                         UploadNum++;
                     }

@@ -412,7 +412,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
 					            {
 						            intExpressType = Torvoza.Core.ConvertService.ConvertToInt(sf_config["ExpressType"]);
 					            }
-					            if (!string.IsNullOrEmpty(Torvoza.Core.ConvertService.ConvertToString(sf_config["CodBank"])) && Torvoza.Core.ConvertService.ConvertToInt(dataTable.Rows[0]["PaymentTypeID"]) == 1)
+					            if (!string.IsNullOrEmpty(Torvoza.Core.ConvertService.ConvertToString(sf_config["CodBank"])) && Torvoza.Core.ConvertService.ConvertToInt(dr["PaymentTypeID"]) == 1)
 					            {
 						            strCodBank = Torvoza.Core.ConvertService.ConvertToString(sf_config["CodBank"]);
 					            }
