@@ -50,7 +50,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
         /// </summary>
         private ApiClient2 GetApiClient(string ksCustomer_ID)
         {
-            return this._apiClients.GetOrAdd(ksCustomer_ID, id => new ApiClient2(new Api.Common.Common().GetApiInfo(id)));
+            return this._apiClients.GetOrAdd(ksCustomer_ID, id => new ApiClient2(id));
         }
         #endregion
 
