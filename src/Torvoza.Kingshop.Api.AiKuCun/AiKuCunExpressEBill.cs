@@ -220,19 +220,19 @@ namespace Torvoza.Kingshop.Api.AiKuCun
                 string selfm_id = string.Empty;
                 if (new int[] { 1, 2, 3, 5, 6 }.Contains(Torvoza.Core.ConvertService.ConvertToInt(dr["AccessThridPartType"])))
                 {
-                    selfm_id = Torvoza.Kingshop.Commons.UstomConvert.ToString(dr["Manual_ID"]).Split(',').OrderByDescending(s => Torvoza.Core.ConvertService.ConvertToInt64(s)).First();
+                    selfm_id = Torvoza.Kingshop.Commons.CustomConvert.ToString(dr["Manual_ID"]).Split(',').OrderByDescending(s => Torvoza.Core.ConvertService.ConvertToInt64(s)).First();
                     if (!string.IsNullOrWhiteSpace(selfm_id))
                     {
                         strEOrderID = selfm_id;
                     }
                 }
 
-                if (string.IsNullOrWhiteSpace(selfm_id) && (string.IsNullOrWhiteSpace(oldEOrderID) || oldEOrderID.StartsWith("O") || oldEOrderID.StartsWith("H") || isManual || Torvoza.Core.ConvertService.ConvertToInt(dr["PlatformID"]) == PlatformID && Torvoza.Kingshop.Commons.UstomConvert.ToInt32(dr["OrderType"]) == 1 && !string.IsNullOrEmpty(dr["OldEOrderID"]?.ToString())))
+                if (string.IsNullOrWhiteSpace(selfm_id) && (string.IsNullOrWhiteSpace(oldEOrderID) || oldEOrderID.StartsWith("O") || oldEOrderID.StartsWith("H") || isManual || Torvoza.Core.ConvertService.ConvertToInt(dr["PlatformID"]) == PlatformID && Torvoza.Kingshop.Commons.CustomConvert.ToInt32(dr["OrderType"]) == 1 && !string.IsNullOrEmpty(dr["OldEOrderID"]?.ToString())))
                 {
                     strEOrderID = RetailOrderID;
                     orderChannelsType = "OTHERS";
 
-                    if (Torvoza.Kingshop.Commons.UstomConvert.ToInt32(dr["OrderType"]) == 1 && !string.IsNullOrEmpty(dr["OldEOrderID"]?.ToString()))
+                    if (Torvoza.Kingshop.Commons.CustomConvert.ToInt32(dr["OrderType"]) == 1 && !string.IsNullOrEmpty(dr["OldEOrderID"]?.ToString()))
                     {
                         strEOrderID = dr["OldEOrderID"].ToString().Split(',').OrderByDescending(s => Torvoza.Core.ConvertService.ConvertToInt64(s)).First();
                         orderChannelsType = string.IsNullOrWhiteSpace(Torvoza.Core.ConvertService.ConvertToString(dr["OrderChannelsType"])) ? "OTHERS" : Torvoza.Core.ConvertService.ConvertToString(dr["OrderChannelsType"]);
@@ -312,7 +312,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
 			            string address = string.Empty;
 			            string sfOldCpCode = string.Empty;
 
-			            bool isSF = GlobalStaticVariable.SFBrandDode.ContainsKey(cpCode?.ToUpper()?.Trim());
+			            bool isSF = GlobalStaticVariable.SFBrandCode.ContainsKey(cpCode?.ToUpper()?.Trim());
 			            //电子面单子母单要放在顺丰的 转换cpcode 不然会取不到id
 			            if (isSF)
 			            {
@@ -696,7 +696,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
             string cpCode = info.CpCode;
 
             string brandCode = string.Empty;
-            bool isSF = GlobalStaticVariable.SFBrandDode.ContainsKey(cpCode?.ToUpper()?.Trim());
+            bool isSF = GlobalStaticVariable.SFBrandCode.ContainsKey(cpCode?.ToUpper()?.Trim());
             //顺丰的子母件 要用真实的cpcode 下载地址
             if (isSF)
             {
@@ -720,7 +720,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
 
         public ApiLogisticsInfoResult GetOrderWayBill(OrderExpressEBillInfo info)
         {
-            var infoData = Torvoza.Kingshop.Commons.UstomConvert.ObjToAnonymousType(info.Data, new { branchCode = "", senderName = "", senderMobile = "", TemplateUrl = "" });
+            var infoData = Torvoza.Kingshop.Commons.CustomConvert.ObjToAnonymousType(info.Data, new { branchCode = "", senderName = "", senderMobile = "", TemplateUrl = "" });
 
             string custIDORBranchCode;
             string custIDORBranchCodeType;
@@ -739,7 +739,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
 
             string cpCode = info.CpCode;
             string sfOldCpCode = string.Empty;
-            bool isSF = GlobalStaticVariable.SFBrandDode.ContainsKey(cpCode?.ToUpper()?.Trim());
+            bool isSF = GlobalStaticVariable.SFBrandCode.ContainsKey(cpCode?.ToUpper()?.Trim());
             //电子面单子母单要放在顺丰的 转换cpcode 不然会取不到id
             if (isSF)
             {
@@ -787,7 +787,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
 
                 if (isSF)
                 {
-                    sfOldCpCode = Kingshop.Commons.UstomConvert.ToString(dtdelivery.Rows[0]["BrandCode"], "");
+                    sfOldCpCode = Kingshop.Commons.CustomConvert.ToString(dtdelivery.Rows[0]["BrandCode"], "");
                 }
 
                 #endregion

@@ -108,7 +108,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
                 Result = Torvoza.Kingshop.Commons.Common.PostHttpResponse(URL + (builder.Length > 0 ? "?" + builder.ToString() : ""), bodyData, 10000, "application/json", null, "UTF-8");
             }
 
-            if (UstomConvert.ToBool<string>(Torvoza.Kingshop.Commons.Common.GetSettingsValue(ConfigSettingsEnums.IsApiLog)))
+            if (CustomConvert.ToBool<string>(Torvoza.Kingshop.Commons.Common.GetSettingsValue(ConfigSettingsEnums.IsApiLog)))
             {
                 Torvoza.Common.Dal.Log.Instance.SaveLog("爱库存-" + method, builder.ToString() + Environment.NewLine + bodyData + Environment.NewLine + Result);
             }
@@ -165,7 +165,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
             dic.Add("pageSize", page_size.ToString());
             string result = CallApi(method, dic);
 
-            OrderListResultModel ret = UstomConvert.JsonToAnonymousType(result, new OrderListResultModel());
+            OrderListResultModel ret = CustomConvert.JsonToAnonymousType(result, new OrderListResultModel());
             return ret;
         }
 
@@ -181,7 +181,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
             dic.Add("pageSize", page_size.ToString());
             string result = CallApi(method, dic);
 
-            OrderListResultModel ret = UstomConvert.JsonToAnonymousType(result, new OrderListResultModel());
+            OrderListResultModel ret = CustomConvert.JsonToAnonymousType(result, new OrderListResultModel());
             return ret;
         }
 
@@ -189,7 +189,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
         {
             string jsonResult = DeliveryApi(adOrderId, eGooderEorderIDs, logisticsCode, logisticsNo, isSplit, warehouseCode);
             ApiResult retR = new ApiResult();
-            var ret = UstomConvert.JsonToAnonymousType(jsonResult, new { code = "", success = false, message = "", data = "" });
+            var ret = CustomConvert.JsonToAnonymousType(jsonResult, new { code = "", success = false, message = "", data = "" });
             if (ret.success)
             {
                 retR.Code = 1;
@@ -215,7 +215,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
         {
             string jsonResult = DeliveryApi_V2(adOrderId, eGooderEorderIDs, logisticsCode, logisticsNo, isSplit, warehouseCode);
             ApiResult retR = new ApiResult();
-            var ret = UstomConvert.JsonToAnonymousType(jsonResult, new { code = "", success = false, message = "", data = "" });
+            var ret = CustomConvert.JsonToAnonymousType(jsonResult, new { code = "", success = false, message = "", data = "" });
             if (ret.success)
             {
                 retR.Code = 1;
@@ -293,7 +293,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
             IDictionary<string, object> dic = new Dictionary<string, object> { { "logisticsCode", cpCode } };
             var jsonStr = CallApi(method, dic);
 
-            GetEbillSubscribesResponse ret = UstomConvert.JsonToAnonymousType(jsonStr, new GetEbillSubscribesResponse());
+            GetEbillSubscribesResponse ret = CustomConvert.JsonToAnonymousType(jsonStr, new GetEbillSubscribesResponse());
             return ret;
         }
 
@@ -302,7 +302,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
             string method = "mengxiang.logistics.lews.getLogisticsNo";
             var jsonStr = CallApi(method, null,false, jsonVal);
 
-            createEbillOrdersResponse ret = UstomConvert.JsonToAnonymousType(jsonStr, new createEbillOrdersResponse());
+            createEbillOrdersResponse ret = CustomConvert.JsonToAnonymousType(jsonStr, new createEbillOrdersResponse());
             return ret;
         }
 
@@ -314,7 +314,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
             setting.ContractResolver = new PropertySortResolver();
             string jsonVal = Newtonsoft.Json.JsonConvert.SerializeObject(new { logisticsOrders = new[] { new { logisticsCode, logisticsNo } } }, setting);
             var ret = CallApi(method, null, false, jsonVal);
-            getPrintInfoResponse rep = UstomConvert.JsonToAnonymousType(ret, new getPrintInfoResponse());
+            getPrintInfoResponse rep = CustomConvert.JsonToAnonymousType(ret, new getPrintInfoResponse());
             return rep;
         }
 
@@ -324,7 +324,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
             IDictionary<string, object> dic = new Dictionary<string, object> { { "logisticsCode", logisticsCode }, { "logisticsNo", logisticsNo } };
             var jsonStr = CallApi(method, dic);
 
-            cancelEbillOrderResponse ret = UstomConvert.JsonToAnonymousType(jsonStr, new cancelEbillOrderResponse());
+            cancelEbillOrderResponse ret = CustomConvert.JsonToAnonymousType(jsonStr, new cancelEbillOrderResponse());
             return ret;
         }
 

@@ -148,7 +148,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
                 {
                     response = apiClient.GetGoodsList(pageIndex, pageCount, updateTimeStart, periodEnd);
 
-                    var oResponse = UstomConvert.JsonToAnonymousType(response, new { code = "", success = false, message = "", data = new { total = 0, skuList = new[] { new { skuId = "", title = "", properties = new[] { new { tag = "", value = "", alias = "" } }, cateName = "", cateLeafId = "", cateId = "", barCode = "", canAutoOnSale = true, crossedPrice = 0, enable = "", itemCode = "", prodName = "", stock = 0, skuProperties = new[] { new { propertyCode = "", propertyValue = "", propertyValueAlias = "" } } } } } });
+                    var oResponse = CustomConvert.JsonToAnonymousType(response, new { code = "", success = false, message = "", data = new { total = 0, skuList = new[] { new { skuId = "", title = "", properties = new[] { new { tag = "", value = "", alias = "" } }, cateName = "", cateLeafId = "", cateId = "", barCode = "", canAutoOnSale = true, crossedPrice = 0, enable = "", itemCode = "", prodName = "", stock = 0, skuProperties = new[] { new { propertyCode = "", propertyValue = "", propertyValueAlias = "" } } } } } });
 
                     if (!oResponse.success)
                     {
@@ -201,7 +201,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
                     .Select(t => t["BarCode"].ConvertToString()).ToList();
                 response = apiClient.GetGoodsById(3, list);
 
-                var oResponse = UstomConvert.JsonToAnonymousType(response, new { code = "", success = false, message = "", data = new[] { new { skuId = "", title = "", properties = new[] { new { tag = "", value = "", alias = "" } }, cateName = "", cateLeafId = "", cateId = "", barCode = "", canAutoOnSale = true, crossedPrice = 0, enable = "", itemCode = "", prodName = "", stock = 0, skuProperties = new[] { new { propertyCode = "", propertyValue = "", propertyValueAlias = "" } } } } });
+                var oResponse = CustomConvert.JsonToAnonymousType(response, new { code = "", success = false, message = "", data = new[] { new { skuId = "", title = "", properties = new[] { new { tag = "", value = "", alias = "" } }, cateName = "", cateLeafId = "", cateId = "", barCode = "", canAutoOnSale = true, crossedPrice = 0, enable = "", itemCode = "", prodName = "", stock = 0, skuProperties = new[] { new { propertyCode = "", propertyValue = "", propertyValueAlias = "" } } } } });
 
                 if (!oResponse.success)
                 {
@@ -399,7 +399,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
                 {
                     response = apiClient.GetGoodsList(pageIndex, pageCount, updateTimeStart, periodEnd);
 
-                    var oResponse = UstomConvert.JsonToAnonymousType(response, new { code = "", success = false, message = "", data = new { total = 0, skuList = new[] { new { skuId = "", title = "", properties = new[] { new { tag = "", value = "", alias = "" } }, cateName = "", cateLeafId = "", cateId = "", barCode = "", canAutoOnSale = true, crossedPrice = 0, enable = "", itemCode = "", prodName = "", stock = 0, skuProperties = new[] { new { propertyCode = "", propertyValue = "", propertyValueAlias = "" } } } } } });
+                    var oResponse = CustomConvert.JsonToAnonymousType(response, new { code = "", success = false, message = "", data = new { total = 0, skuList = new[] { new { skuId = "", title = "", properties = new[] { new { tag = "", value = "", alias = "" } }, cateName = "", cateLeafId = "", cateId = "", barCode = "", canAutoOnSale = true, crossedPrice = 0, enable = "", itemCode = "", prodName = "", stock = 0, skuProperties = new[] { new { propertyCode = "", propertyValue = "", propertyValueAlias = "" } } } } } });
 
                     if (!oResponse.success)
                     {
@@ -483,7 +483,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
                 var lstCurrent = lstBarcode.Skip(intPage * intPageSize).Take(intPageSize).ToList();
                 var responseAK = this._apiClient.GetGoodsStock(lstCurrent);
 
-                var responseObj = UstomConvert.JsonToAnonymousType(responseAK, new { code = "", success = false, message = "", data = new { skuInfos = new[] { new { skuId = 0, preDeductStoreNum = "", skuStatus = "", storeStatus = "", leftStoreNum = 0 } } } });
+                var responseObj = CustomConvert.JsonToAnonymousType(responseAK, new { code = "", success = false, message = "", data = new { skuInfos = new[] { new { skuId = 0, preDeductStoreNum = "", skuStatus = "", storeStatus = "", leftStoreNum = 0 } } } });
 
                 if (responseObj != null && responseObj.success && responseObj.data != null && responseObj.data.skuInfos != null)
                 {

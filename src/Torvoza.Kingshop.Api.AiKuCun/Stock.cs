@@ -160,7 +160,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
 			    string result = apiClient.UpdateSkuStock(0,
 			        uploadRowsTemp.Select(
 			            t => new Tuple<string, int>(t["webBarcodeNum"].ConvertToString(), t["Quantity"].ConvertToInt())).ToList());
-			    var resultObj = UstomConvert.JsonToAnonymousType(result, new
+			    var resultObj = CustomConvert.JsonToAnonymousType(result, new
 			    {
                     code="",
                     success=false,

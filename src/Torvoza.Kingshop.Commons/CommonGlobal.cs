@@ -34,7 +34,7 @@ namespace Torvoza.Kingshop.Commons
         /// <summary>
         /// 顺丰的物流公司编码
         /// </summary>
-        public static readonly Dictionary<string, string> SFBrandDode = new Dictionary<string, string> { { "SF", "顺丰速运" } };
+        public static readonly Dictionary<string, string> SFBrandCode = new Dictionary<string, string> { { "SF", "顺丰速运" } };
 
         /// <summary>
         /// 京东产品类型：物流产品编码 -> 京东产品编码

@@ -88,7 +88,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
                         retOrder = apiClient.GetOrderList_V2(dtimeOrderStart, dTimeOrderEnd, iPage, 50, "0", "4");
                         if (retOrder.success == false)
                         {
-                            Log.Instance.SaveLog("爱库存:下载订单失败", Commons.UstomConvert.ToJson(retOrder));
+                            Log.Instance.SaveLog("爱库存:下载订单失败", Commons.CustomConvert.ToJson(retOrder));
                             throw new Exception(retOrder.message);
                         }
                         else if (retOrder?.data == null)
@@ -160,7 +160,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
                         retOrder = apiClient.GetOrderList(dtimeOrderStart, dTimeOrderEnd, iPage, 50, "0", "4");
                         if (retOrder.success == false)
                         {
-                            Log.Instance.SaveLog("爱库存(老接口):下载订单失败", Commons.UstomConvert.ToJson(retOrder));
+                            Log.Instance.SaveLog("爱库存(老接口):下载订单失败", Commons.CustomConvert.ToJson(retOrder));
                             throw new Exception(retOrder.message);
                         }
                         else if (retOrder?.data == null)

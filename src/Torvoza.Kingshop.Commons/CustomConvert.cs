@@ -4,7 +4,7 @@ using Torvoza.Core;
 
 namespace Torvoza.Kingshop.Commons
 {
-    public static class UstomConvert
+    public static class CustomConvert
     {
         /// <summary>
         /// JSON 按模板对象的类型反序列化
