@@ -321,7 +321,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
 			            }
 
 			            #region 获取开启电子面单的爱库存店铺
-			            DataTable didtAllKS2 = null;
+			            DataTable dtdelivery = null;
 			            DataTable ks2customerStatus = ks_customer.GetWaybillKS2Customer(customerId, PlatformID, "KS2_ISOpenAiKuCunExpressEBill");
 			            if (ks2customerStatus == null || ks2customerStatus.Rows.Count == 0)
 			            {
@@ -334,22 +334,22 @@ namespace Torvoza.Kingshop.Api.AiKuCun
 			            #endregion
 			            if (!string.IsNullOrEmpty(selBranchCode))
 			            {
-				            didtAllKS2 = objExpressEBill.GetAddressByBranchCode(selBranchCode);
+				            dtdelivery = objExpressEBill.GetAddressByBranchCode(selBranchCode);
 			            }
 			            else
 			            {
-				            didtAllKS2 = objExpressEBill.SelectDeliveryAddress(customerId, custIDORBranchCode, custIDORBranchCodeType, cpCode, nEExpressType, Torvoza.Core.ConvertService.ConvertToString(dr["LogisticsID"]));
+				            dtdelivery = objExpressEBill.SelectDeliveryAddress(customerId, custIDORBranchCode, custIDORBranchCodeType, cpCode, nEExpressType, Torvoza.Core.ConvertService.ConvertToString(dr["LogisticsID"]));
 			            }
 
-			            if (didtAllKS2 != null && didtAllKS2.Rows.Count > 0)
+			            if (dtdelivery != null && dtdelivery.Rows.Count > 0)
 			            {
-				            provice = didtAllKS2.Rows[0]["Provice"].ToString();
-				            city = didtAllKS2.Rows[0]["City"].ToString();
-				            area = didtAllKS2.Rows[0]["Area"].ToString();
-				            town = didtAllKS2.Rows[0]["Town"].ToString();
-				            address = didtAllKS2.Rows[0]["Address"].ToString();
-				            customerId = didtAllKS2.Rows[0]["KSCustomer_ID"].ToString();
-				            branchCode = didtAllKS2.Rows[0]["BranchCode"].ToString();
+				            provice = dtdelivery.Rows[0]["Provice"].ToString();
+				            city = dtdelivery.Rows[0]["City"].ToString();
+				            area = dtdelivery.Rows[0]["Area"].ToString();
+				            town = dtdelivery.Rows[0]["Town"].ToString();
+				            address = dtdelivery.Rows[0]["Address"].ToString();
+				            customerId = dtdelivery.Rows[0]["KSCustomer_ID"].ToString();
+				            branchCode = dtdelivery.Rows[0]["BranchCode"].ToString();
 			            }
 			            else
 			            {
@@ -370,8 +370,8 @@ namespace Torvoza.Kingshop.Api.AiKuCun
 					            {
 						            for (int i = 0; i < dtWaybillBranch.Rows.Count; i++)
 						            {
-							            string brach_code = Torvoza.Core.ConvertService.ConvertToString(dtWaybillBranch.Rows[i]["branch_code"]);
-							            if (branchCode.Trim() != brach_code.Trim())
+							            string branch_code = Torvoza.Core.ConvertService.ConvertToString(dtWaybillBranch.Rows[i]["branch_code"]);
+							            if (branchCode.Trim() != branch_code.Trim())
 							            {
 								            continue;
 							            }
@@ -648,19 +648,19 @@ namespace Torvoza.Kingshop.Api.AiKuCun
             string tradeNo = dt.Rows[0]["EOrderID"].ToString();
             string logisticsCode = dt.Rows[0]["ExpressNo"].ToString();
 
-            string receiveABCode = dt.Rows[0]["KSCustomer_Id"].ToString();
+            string eBillKSCustomer_ID = dt.Rows[0]["KSCustomer_Id"].ToString();
             #region 电子面单子母店铺判断
             if (dt.Columns.Contains("ApplyKSCustomer_ID"))
             {
                 string selectApplyKSCustomer_ID = dt.Rows[0]["ApplyKSCustomer_ID"].ToString().TrimEnd();
                 if (selectApplyKSCustomer_ID.Length > 0)
                 {
-                    receiveABCode = selectApplyKSCustomer_ID;
+                    eBillKSCustomer_ID = selectApplyKSCustomer_ID;
                 }
             }
             #endregion
             #region 获取开启电子面单的爱库存店铺
-            DataTable ks2customerStatus = ks_customer.GetWaybillKS2Customer(receiveABCode, PlatformID, "KS2_ISOpenAiKuCunExpressEBill");
+            DataTable ks2customerStatus = ks_customer.GetWaybillKS2Customer(eBillKSCustomer_ID, PlatformID, "KS2_ISOpenAiKuCunExpressEBill");
             if (ks2customerStatus == null || ks2customerStatus.Rows.Count == 0)
             {
                 result.Code = -1;
@@ -670,7 +670,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
             #endregion
 
 
-            KSCustomer_ID = receiveABCode;
+            KSCustomer_ID = eBillKSCustomer_ID;
             var cancelResult = apiClient.CancelWayBillByAiKuCun(cpcode, logisticsCode);
 
             //操作失败！
@@ -811,8 +811,8 @@ namespace Torvoza.Kingshop.Api.AiKuCun
                 {
                     for (int i = 0; i < dtWaybillBranch.Rows.Count; i++)
                     {
-                        string brach_code = Torvoza.Core.ConvertService.ConvertToString(dtWaybillBranch.Rows[i]["branch_code"]);
-                        if (infoData.branchCode.Trim() != brach_code.Trim())
+                        string branch_code = Torvoza.Core.ConvertService.ConvertToString(dtWaybillBranch.Rows[i]["branch_code"]);
+                        if (infoData.branchCode.Trim() != branch_code.Trim())
                         {
                             continue;
                         }
@@ -1014,7 +1014,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
             {
                 if (pageResult.success)
                 {
-                    DataTable dtBarnch = dsData.Tables["KS2_WaybillBranch"];
+                    DataTable dtBranch = dsData.Tables["KS2_WaybillBranch"];
                     DataTable dtAddress = dsData.Tables["KS2_WaybillAddress"];
                     foreach (var d in pageResult.data)
                     {
@@ -1022,11 +1022,11 @@ namespace Torvoza.Kingshop.Api.AiKuCun
                         foreach (var data in d.netSiteList)
                         {
                             sBranchCode = Torvoza.Core.ConvertService.ConvertToString(data.netSiteCode).Trim();
-                            if (!dtBarnch.AsEnumerable().Any(r => Torvoza.Core.ConvertService.ConvertToString(r["KSCustomer_ID"]).Trim().Equals(sKsCustomer_ID.Trim(), StringComparison.InvariantCultureIgnoreCase) &&
+                            if (!dtBranch.AsEnumerable().Any(r => Torvoza.Core.ConvertService.ConvertToString(r["KSCustomer_ID"]).Trim().Equals(sKsCustomer_ID.Trim(), StringComparison.InvariantCultureIgnoreCase) &&
                                                                   Torvoza.Core.ConvertService.ConvertToString(r["CpCode"]).Trim().Equals(sCpCode.Trim(), StringComparison.InvariantCultureIgnoreCase) &&
                                                                   Torvoza.Core.ConvertService.ConvertToString(r["BranchCode"]).Trim().Equals(sBranchCode.Trim(), StringComparison.InvariantCultureIgnoreCase)))
                             {
-                                DataRow dBranch = dtBarnch.NewRow();
+                                DataRow dBranch = dtBranch.NewRow();
                                 dBranch["KSCustomer_ID"] = sKsCustomer_ID;
                                 dBranch["CpCode"] = sCpCode;
                                 dBranch["BranchCode"] = sBranchCode;
@@ -1035,7 +1035,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
                                 dBranch["AllocatedQty"] = 0;
                                 dBranch["EExpressType"] = nEExpressType;
                                 dBranch["BrandCode"] = string.Empty;
-                                dtBarnch.Rows.Add(dBranch);
+                                dtBranch.Rows.Add(dBranch);
                             }
                             DataRow dRow = dtAddress.NewRow();
                             dRow["KSCustomer_ID"] = sKsCustomer_ID;

@@ -185,9 +185,9 @@ namespace Torvoza.Kingshop.Api.AiKuCun
             return ret;
         }
 
-        public ApiResult Delivery(string adOrderId, List<string> eGooderEorderIDs, string logisticsCode, string logisticsNo, int isSplit = 0, string warehouseCode = "")
+        public ApiResult Delivery(string adOrderId, List<string> eOrderGoodsIDs, string logisticsCode, string logisticsNo, int isSplit = 0, string warehouseCode = "")
         {
-            string jsonResult = DeliveryApi(adOrderId, eGooderEorderIDs, logisticsCode, logisticsNo, isSplit, warehouseCode);
+            string jsonResult = DeliveryApi(adOrderId, eOrderGoodsIDs, logisticsCode, logisticsNo, isSplit, warehouseCode);
             ApiResult retR = new ApiResult();
             var ret = CustomConvert.JsonToAnonymousType(jsonResult, new { code = "", success = false, message = "", data = "" });
             if (ret.success)
@@ -203,17 +203,17 @@ namespace Torvoza.Kingshop.Api.AiKuCun
             return retR;
         }
 
-        public string DeliveryApi(string adOrderId, List<string> eGooderEorderIDs, string logisticsCode, string logisticsNo, int isSplit, string warehouseCode = "")
+        public string DeliveryApi(string adOrderId, List<string> eOrderGoodsIDs, string logisticsCode, string logisticsNo, int isSplit, string warehouseCode = "")
         {
             string method = "aikucun.delivery.order.logistics.send";
-            IDictionary<string, object> dic = new Dictionary<string, object> { { "adOrderId", adOrderId }, { "goodsNoList", eGooderEorderIDs }, { "isSplit", isSplit.ToString() }, { "logisticsCode", logisticsCode }, { "logisticsNo", logisticsNo }, { "warehouseCode", warehouseCode } };
+            IDictionary<string, object> dic = new Dictionary<string, object> { { "adOrderId", adOrderId }, { "goodsNoList", eOrderGoodsIDs }, { "isSplit", isSplit.ToString() }, { "logisticsCode", logisticsCode }, { "logisticsNo", logisticsNo }, { "warehouseCode", warehouseCode } };
             string jsonResult = CallApi(method, dic);
             return jsonResult;
         }
 
-        public ApiResult Delivery_V2(string adOrderId, List<Tuple<string,int>> eGooderEorderIDs, string logisticsCode, string logisticsNo, int isSplit = 0, string warehouseCode = "")
+        public ApiResult Delivery_V2(string adOrderId, List<Tuple<string,int>> eOrderGoodsIDs, string logisticsCode, string logisticsNo, int isSplit = 0, string warehouseCode = "")
         {
-            string jsonResult = DeliveryApi_V2(adOrderId, eGooderEorderIDs, logisticsCode, logisticsNo, isSplit, warehouseCode);
+            string jsonResult = DeliveryApi_V2(adOrderId, eOrderGoodsIDs, logisticsCode, logisticsNo, isSplit, warehouseCode);
             ApiResult retR = new ApiResult();
             var ret = CustomConvert.JsonToAnonymousType(jsonResult, new { code = "", success = false, message = "", data = "" });
             if (ret.success)
@@ -229,10 +229,10 @@ namespace Torvoza.Kingshop.Api.AiKuCun
             return retR;
         }
 
-        public string DeliveryApi_V2(string orderNo, List<Tuple<string, int>> eGooderEorderIDs, string logisticsCode, string logisticsNo, int isSplit, string warehouseCode = "")
+        public string DeliveryApi_V2(string orderNo, List<Tuple<string, int>> eOrderGoodsIDs, string logisticsCode, string logisticsNo, int isSplit, string warehouseCode = "")
         {
             var lstSkuInfo = new List<object>();
-            eGooderEorderIDs.ForEach(x => lstSkuInfo.Add(new { skuOderNo = x.Item1, skuQuantity = x.Item2 }));
+            eOrderGoodsIDs.ForEach(x => lstSkuInfo.Add(new { skuOderNo = x.Item1, skuQuantity = x.Item2 }));
             string method = "aikucun.delivery.order.logistics.send.v2";
             IDictionary<string, object> dic = new Dictionary<string, object> { { "orderNo", orderNo }, { "skuOrderList", lstSkuInfo }, { "isSplit", isSplit.ToString() }, { "logisticsCode", logisticsCode }, { "logisticsNo", logisticsNo }, { "warehouseCode", warehouseCode } };
             string jsonResult = CallApi(method, dic);

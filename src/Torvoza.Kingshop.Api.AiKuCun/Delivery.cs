@@ -103,36 +103,36 @@ namespace Torvoza.Kingshop.Api.AiKuCun
 
                 if (info.EOrderID.StartsWith("AD"))
                 {
-                    List<string> eGooderEorderIDs = new List<string>();
+                    List<string> eOrderGoodsIDs = new List<string>();
                     if (issplitsend == 1)
                     {
                         foreach (DataRow dr in ds.Tables[0].Rows)
                         {
-                            string sEGooderEorderID = ConvertService.ConvertToString(dr["EOrderGoodsID"]);
-                            if (!string.IsNullOrEmpty(sEGooderEorderID))
+                            string sEOrderGoodsID = ConvertService.ConvertToString(dr["EOrderGoodsID"]);
+                            if (!string.IsNullOrEmpty(sEOrderGoodsID))
                             {
-                                eGooderEorderIDs.Add(sEGooderEorderID);
+                                eOrderGoodsIDs.Add(sEOrderGoodsID);
                             }
                         }
                     }
-                    ret3 = apiClient.Delivery(info.EOrderID, eGooderEorderIDs, expressName, info.ExpressNo, issplitsend);
+                    ret3 = apiClient.Delivery(info.EOrderID, eOrderGoodsIDs, expressName, info.ExpressNo, issplitsend);
                 }
                 else
                 {
-                    List<Tuple<string,int>> eGooderEorderIDs = new List<Tuple<string, int>>();
+                    List<Tuple<string,int>> eOrderGoodsIDs = new List<Tuple<string, int>>();
                     if (issplitsend == 1)
                     {
                         foreach (DataRow dr in ds.Tables[0].Rows)
                         {
-                            string sEGooderEorderID = ConvertService.ConvertToString(dr["EOrderGoodsID"]);
+                            string sEOrderGoodsID = ConvertService.ConvertToString(dr["EOrderGoodsID"]);
                             int num = ConvertService.ConvertToInt(dr["Quantity"]);
-                            if (!string.IsNullOrEmpty(sEGooderEorderID) && num>0)
+                            if (!string.IsNullOrEmpty(sEOrderGoodsID) && num>0)
                             {
-                                eGooderEorderIDs.Add(new Tuple<string, int>(sEGooderEorderID, num));
+                                eOrderGoodsIDs.Add(new Tuple<string, int>(sEOrderGoodsID, num));
                             }
                         }
                     }
-                    ret3 = apiClient.Delivery_V2(info.EOrderID, eGooderEorderIDs, expressName, info.ExpressNo, issplitsend);
+                    ret3 = apiClient.Delivery_V2(info.EOrderID, eOrderGoodsIDs, expressName, info.ExpressNo, issplitsend);
                 }
                 
                 if (ret3.Code == 1)
