@@ -99,7 +99,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
 
             SafeController.CommonSafeController.VirtualNumberReform(dataTable, eBillType.ToString());
 
-            var sfConfigTable = ((Torvoza.Kingshop.NewDal.KS2_RetailOrderProcess)new Torvoza.Kingshop.Dal.KS2_RetailOrderProcess()).SelectAloneExpressConfigInfo(dataTable, new List<string>() { "IsUseAloneSFConfig", "ExpressType", "CodBank" }).AsEnumerable();
+            var sfConfigTable = new Torvoza.Kingshop.Dal.KS2_RetailOrderProcess().SelectAloneExpressConfigInfo(dataTable, new List<string>() { "IsUseAloneSFConfig", "ExpressType", "CodBank" }).AsEnumerable();
 
             DataTable dtArea = Torvoza.Common.Dal.Commons.GetTableData("KS2_Area", "*").Tables[0];
 
@@ -485,7 +485,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
 				            product_type = jdExpressType;
 			            }
 
-			            var cpcode = isSF ? intExpressType.ToString() : jdExpressType; ;
+			            var cpcode = isSF ? intExpressType.ToString() : jdExpressType;
 
 			            var requestJson = JsonConvert.SerializeObject(new
 			            {

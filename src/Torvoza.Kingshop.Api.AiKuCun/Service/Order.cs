@@ -132,8 +132,8 @@ namespace Torvoza.Kingshop.Api.AiKuCun
         //老的下载订单方式
         private void DownloadByOldApi(DateTime? dteStartTime, DateTime? dteEndTime)
         {
-            DateTime? dtimeStart = new DateTime?(dteStartTime.Value);
-            DateTime? dtimeEnd = new DateTime?(dteEndTime.Value);
+            DateTime? dtimeStart = dteStartTime;
+            DateTime? dtimeEnd = dteEndTime;
 
             var temp_strGUID = Guid.NewGuid().ToString();
             var sbLog = new System.Text.StringBuilder();
@@ -317,7 +317,7 @@ namespace Torvoza.Kingshop.Api.AiKuCun
             retailOrderGoodsEntity.TotalFee = ConvertService.ConvertToDecimal(item.realPayAmount);//总价(明细实付)
             retailOrderGoodsEntity.WebGoodsName = item.goodsName;//平台商品名	
 
-            retailOrderGoodsEntity.BrandID = item.brandId; ;//品牌ID
+            retailOrderGoodsEntity.BrandID = item.brandId;//品牌ID
             retailOrderGoodsEntity.BrandName = item.brandName;//品牌名称
             retailOrderGoodsEntity.Kuanhao = item.itemCode;//款号
             retailOrderGoodsEntity.BarCode = item.barcode;//平台商品条码	
